@@ -29,7 +29,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        public GameObject parent;
+        private readonly GameObject parent;
         internal readonly List<Component> components = new List<Component>();
 
         public GameObject(string name, GameObject parent = null)
