@@ -11,6 +11,8 @@ namespace Example
         public readonly GameObject addOre;
         public readonly Smelter smelter;
         public readonly Player player;
+        /// <summary>Physics steps per frame: 1 when the frame rate matches the physics rate.</summary>
+        public int fixedSteps = 1;
 
         public Scene(params string[] queue)
         {
@@ -41,8 +43,8 @@ namespace Example
         }
 
         /// <summary>
-        /// One frame: the typed line as the player's input, then the player's FixedUpdate and the
-        /// smelter's UpdateHoverTexts. Returns the hover text, the walk flag and the emote.
+        /// One frame: the typed line as the player's input, then the player's FixedUpdate once per
+        /// physics step, its Update and the smelter's UpdateHoverTexts. Returns the hover text, the walk flag and the emote.
         /// </summary>
         public string Frame(string line)
         {
@@ -56,7 +58,9 @@ namespace Example
                 player.m_hovering = addOre;
             else
                 Input.pressedKey = line;
-            player.FixedUpdate();
+            for (int i = 0; i < fixedSteps; i++)
+                player.FixedUpdate();
+            player.Update();
             Input.pressedKey = null;
             smelter.UpdateHoverTexts();
             return smelter.m_addOreSwitch.m_hoverText + "\nwalk: " + player.m_walk + ", emote: " + player.m_emote;

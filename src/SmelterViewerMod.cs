@@ -135,7 +135,7 @@ namespace SmelterViewer
 
     namespace Patches
     {
-        [HarmonyPatch(typeof(Player), nameof(Player.FixedUpdate))]
+        [HarmonyPatch(typeof(Player), nameof(Player.Update))]
         public static class FixedUpdatePatch
         {
             public static BepInEx.Configuration.ConfigEntry<string> viewHotkey;
@@ -162,7 +162,7 @@ namespace SmelterViewer
                         viewInvalid = true;
                     }
 
-                    // FixedUpdate runs for every Player, so only the local player's press acts.
+                    // Update runs for every Player, so only the local player's press acts.
                     if (pressed && __instance == Player.m_localPlayer)
                     {
                         // "add_ore" is the hover object of the smelter's ore switch. The toggle

@@ -27,6 +27,11 @@ public class Player : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartEmote(string emote, bool oneshot)
     {
         m_emote = emote;

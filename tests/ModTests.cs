@@ -103,6 +103,11 @@ public class ModTests : IDisposable
         scene.Frame("r");
         Assert.Equal(new[] { "TinOre", "CopperOre", "CopperOre" }, Queue(scene));
         Assert.EndsWith("x 2</b></size>\nwalk: True, emote: sit", scene.Frame("sit") + scene.Frame("walk"));
+        // One press toggles once, whether the frame runs two physics steps or none.
+        scene.fixedSteps = 2;
+        Assert.Contains("Group View", scene.Frame("v"));
+        scene.fixedSteps = 0;
+        Assert.Contains("List View", scene.Frame("v"));
     }
 
     [Fact]
@@ -209,7 +214,7 @@ public class ModTests : IDisposable
         foreach (string key in new[] { "v", "r" })
         {
             Input.pressedKey = key;
-            other.FixedUpdate();
+            other.Update();
         }
         scene.Frame("away");
         scene.Frame("v");
