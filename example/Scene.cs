@@ -44,7 +44,8 @@ namespace Example
 
         /// <summary>
         /// One frame: the typed line as the player's input, then the player's FixedUpdate once per
-        /// physics step, its Update and the smelter's UpdateHoverTexts. Returns the hover text, the walk flag and the emote.
+        /// physics step, its Update and the smelter's UpdateHoverTexts. Returns the hover text, the
+        /// walk flag and the emote.
         /// </summary>
         public string Frame(string line)
         {
