@@ -17,8 +17,8 @@ namespace SmelterViewer
             Patches.UpdateHoverTextsPatch.displayGrouped =
                 Config.Bind<bool>("Features", "Display Grouped", false, "Whether or not to display the ores grouped or non-grouped. Can be changed at runtime.");
 
-            Patches.FixedUpdatePatch.viewHotkey = Config.Bind<string>("Features", "View Hotkey", "", "Custom hotkey for changing the view type from grouped to list.");
-            Patches.FixedUpdatePatch.sortHotkey = Config.Bind<string>("Features", "Sort Hotkey", "", "Custom hotkey for reordering the ore queue.");
+            Patches.UpdatePatch.viewHotkey = Config.Bind<string>("Features", "View Hotkey", "", "Custom hotkey for changing the view type from grouped to list.");
+            Patches.UpdatePatch.sortHotkey = Config.Bind<string>("Features", "Sort Hotkey", "", "Custom hotkey for reordering the ore queue.");
 
             Patches.UpdateHoverTextsPatch.textSize =
                 Config.Bind<int>("Adjustments", "Text Size", 16, "Text size for the ore list. By default, slightly smaller than the normal hover text.");
@@ -136,7 +136,7 @@ namespace SmelterViewer
     namespace Patches
     {
         [HarmonyPatch(typeof(Player), nameof(Player.Update))]
-        public static class FixedUpdatePatch
+        public static class UpdatePatch
         {
             public static BepInEx.Configuration.ConfigEntry<string> viewHotkey;
             public static BepInEx.Configuration.ConfigEntry<string> sortHotkey;
@@ -211,7 +211,7 @@ namespace SmelterViewer
             public static bool Prefix(Character __instance)
             {
                 // override if we're using a custom control
-                if (FixedUpdatePatch.sortHotkey.Value.Length > 0 && !FixedUpdatePatch.sortInvalid)
+                if (UpdatePatch.sortHotkey.Value.Length > 0 && !UpdatePatch.sortInvalid)
                     return true;
 
                 if (__instance == Player.m_localPlayer)
@@ -241,7 +241,7 @@ namespace SmelterViewer
             public static bool Prefix(Player __instance, string emote, bool oneshot)
             {
                 // override if we're using a custom control
-                if (FixedUpdatePatch.viewHotkey.Value.Length > 0 && !FixedUpdatePatch.viewInvalid)
+                if (UpdatePatch.viewHotkey.Value.Length > 0 && !UpdatePatch.viewInvalid)
                     return true;
 
                 // Only the looping sit emote is taken over. One-shot emotes and other emotes pass
@@ -276,10 +276,10 @@ namespace SmelterViewer
                     // keys. They are replaced only while the matching custom key is set and valid.
                     string viewKey = "$KEY_Sit";
                     string sortKey = "$KEY_ToggleWalk";
-                    if (FixedUpdatePatch.viewHotkey.Value.Length > 0 && !FixedUpdatePatch.viewInvalid)
-                        viewKey = FixedUpdatePatch.viewHotkey.Value.ToUpper();
-                    if (FixedUpdatePatch.sortHotkey.Value.Length > 0 && !FixedUpdatePatch.sortInvalid)
-                        sortKey = FixedUpdatePatch.sortHotkey.Value.ToUpper();
+                    if (UpdatePatch.viewHotkey.Value.Length > 0 && !UpdatePatch.viewInvalid)
+                        viewKey = UpdatePatch.viewHotkey.Value.ToUpper();
+                    if (UpdatePatch.sortHotkey.Value.Length > 0 && !UpdatePatch.sortInvalid)
+                        sortKey = UpdatePatch.sortHotkey.Value.ToUpper();
 
                     if (queued > 0)
                     {

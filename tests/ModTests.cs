@@ -16,7 +16,7 @@ public class ModTests : IDisposable
     {
         if (Directory.Exists("BepInEx"))
             Directory.Delete("BepInEx", true);
-        FixedUpdatePatch.viewInvalid = FixedUpdatePatch.sortInvalid = false;
+        UpdatePatch.viewInvalid = UpdatePatch.sortInvalid = false;
     }
 
     public void Dispose()
