@@ -114,7 +114,7 @@ namespace SmelterViewer
                         int count = ore_queue.Count(delegate (string oreName) { return oreName.Equals(uniqueOre); });
                         for (int c = 0; c < count; c++)
                         {
-                            sorted_queue[j] = new string(uniqueOre.ToCharArray());
+                            sorted_queue[j] = uniqueOre;
                             j++;
                         }
                     }
@@ -323,7 +323,7 @@ namespace SmelterViewer
                                 else
                                 {
                                     // new ore type, start a new grouping. First, add the old string into the textbox
-                                    hoverName = new string(currentOre.ToCharArray());
+                                    hoverName = currentOre;
                                     // Shows the hover name of the conversion's output. If no
                                     // conversion takes this ore, the internal name stays.
                                     foreach (Smelter.ItemConversion conversion in __instance.m_conversion)
@@ -342,7 +342,7 @@ namespace SmelterViewer
                                 }
                             }
                             // finish off the last grouping
-                            hoverName = new string(currentOre.ToCharArray());
+                            hoverName = currentOre;
                             foreach (Smelter.ItemConversion conversion in __instance.m_conversion)
                             {
                                 if (conversion.m_from.gameObject.name.Equals(currentOre))
@@ -359,7 +359,7 @@ namespace SmelterViewer
                             for (int i = 0; i < queued; i++)
                             {
                                 string ore = __instance.m_nview.GetZDO().GetString("item" + i.ToString(), "");
-                                string hoverName = new string(ore.ToCharArray());
+                                string hoverName = ore;
                                 foreach (Smelter.ItemConversion conversion in __instance.m_conversion)
                                 {
                                     if (conversion.m_from.gameObject.name.Equals(ore))
